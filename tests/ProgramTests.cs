@@ -88,13 +88,14 @@ namespace alogconv.Tests
         public void NamesEachMonthByTwoDigitYearAndMonth()
         {
             String[] months = { "Jan", "Feb", "Mar", "Apr", "May", "Jun", "Jul", "Aug", "Sep", "Oct", "Nov", "Dec" };
-            WriteArchive("access.log.1.gz", months.Select(m => Entry("192.0.2.1", "15/" + m + "/2009")).ToArray());
+            String[] lines = months.Select(m => Entry("192.0.2.1", "15/" + m + "/2009")).ToArray();
+            WriteArchive("access.log.1.gz", lines);
 
             Run();
 
             for (int i = 0; i < 12; i++)
             {
-                Assert.Equal(Entry("192.0.2.1", "15/" + months[i] + "/2009"), Monthly(String.Format("09年{0:00}月.log", i + 1)));
+                Assert.Equal(lines[i], Monthly(String.Format("09年{0:00}月.log", i + 1)));
             }
             Assert.Equal(12, Directory.GetFiles(folder).Length);
         }
