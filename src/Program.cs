@@ -61,16 +61,15 @@ namespace alogconv
 
                 fileStream.Close();
 
-                // The archive is deleted after its lines are written, but the output streams are
-                // only flushed when alWriter closes. An exception in a later archive can therefore
-                // lose entries from archives already deleted.
+                // The output streams are flushed before the archive is deleted, so an exception in
+                // a later archive cannot lose entries from archives already deleted.
+                alWriter.Flush();
+
                 File.Delete(filename);
 
                 Console.Out.WriteLine(filename + " finished.");
             }
 
-            // Closing the output files flushes them, so output is complete only after every
-            // archive has been processed.
             alWriter.Close();
         }
 
@@ -204,6 +203,14 @@ namespace alogconv
                 // For example, 2015 and 3 give 201503. Month 0 from an unknown month name gets its
                 // own key.
                 return line.year * 100 + line.month;
+            }
+
+            public void Flush()
+            {
+                foreach (KeyValuePair<int, FileStream> kv in files)
+                {
+                    kv.Value.Flush();
+                }
             }
 
             public void Close()

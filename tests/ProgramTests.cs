@@ -40,7 +40,7 @@ namespace alogconv.Tests
             }
         }
 
-        private String Run()
+        private String Run(Boolean succeeds = true)
         {
             ProcessStartInfo start = new ProcessStartInfo("dotnet")
             {
@@ -53,7 +53,7 @@ namespace alogconv.Tests
             {
                 String output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
-                Assert.Equal(0, process.ExitCode);
+                Assert.Equal(succeeds, process.ExitCode == 0);
                 return output;
             }
         }
@@ -82,6 +82,19 @@ namespace alogconv.Tests
             Assert.Equal(b + d, Monthly("15年11月.log"));
             Assert.Equal(new[] { "15年10月.log", "15年11月.log" },
                          Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public void KeepsLinesOfDeletedArchivesWhenALaterArchiveFails()
+        {
+            String a = Entry("192.0.2.1", "10/Oct/2015");
+            WriteArchive("access.log.1.gz", a);
+            File.WriteAllText(Path.Combine(folder, "access.log.2.gz"), "not gzip data\n");
+
+            Run(false);
+
+            Assert.False(File.Exists(Path.Combine(folder, "access.log.1.gz")));
+            Assert.Equal(a, Monthly("15年10月.log"));
         }
 
         [Fact]
