@@ -377,10 +377,10 @@ namespace alogconv
                         // Digits are taken as ASCII without validation, so a non-digit yields a
                         // wrong year instead of an error. For example, "2015" gives 2*1000 + 0*100
                         // + 1*10 + 5 = 2015.
-                        line.year = (binReader.ReadByte() - (byte)'0') * 1000
-                                   + (binReader.ReadByte() - (byte)'0') * 100
-                                   + (binReader.ReadByte() - (byte)'0') * 10
-                                   + (binReader.ReadByte() - (byte)'0');
+                        line.year = (binReader.ReadByte() - '0') * 1000
+                                   + (binReader.ReadByte() - '0') * 100
+                                   + (binReader.ReadByte() - '0') * 10
+                                   + (binReader.ReadByte() - '0');
                         binReader.ReadByte();
                         binReader.ReadBytes(2);
                         binReader.ReadByte();
